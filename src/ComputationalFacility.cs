@@ -11,7 +11,6 @@ using HarmonyLib;
 using KinematicCharacterController;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
