@@ -68,8 +68,6 @@ namespace UnityEngine.Networking
     /// <summary>One end of a link: the server holds one for each client.</summary>
     public class NetworkConnection
     {
-        static int next;
-        public int connectionId { get; } = next++;
         internal NetworkClient client;
     }
 

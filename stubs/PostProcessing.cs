@@ -114,10 +114,10 @@ namespace UnityEngine.Rendering.PostProcessing
         public LayerMask volumeLayer;
         readonly CommandBuffer commands = new CommandBuffer { name = "Post-processing" };
         public DepthTextureMode cameraDepthFlags { get; private set; }
-        public int settingsChanges { get; private set; }
         void OnEnable() { GetComponent<Camera>().AddCommandBuffer(CameraEvent.BeforeImageEffects, commands); }
         void OnDisable() { GetComponent<Camera>().RemoveCommandBuffer(CameraEvent.BeforeImageEffects, commands); }
-        public void OnVolumeSettingsChanged() => settingsChanges++;
+        /// <summary>The settings are read anew each frame here, so there is nothing to drop.</summary>
+        public void OnVolumeSettingsChanged() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnPreCull() => commands.Clear();
         internal void Render()

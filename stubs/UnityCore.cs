@@ -1,7 +1,9 @@
 // Stand-in for Unity's object model (UnityEngine): Object, GameObject, Component, Behaviour,
 // MonoBehaviour, Transform, ScriptableObject, Resources, Application, Time, Input, Cursor, Screen,
 // and the scene (UnityEngine.SceneManagement). Messages are found by name, as Unity does.
-// PlayerLoop is the stand-in's one entry that Unity lacks: it runs the frames.
+// PlayerLoop is the stand-in's one entry that Unity lacks: it runs the frames. A prefab is an
+// inactive GameObject kept by DontDestroyOnLoad: no messages, in no instance list; Instantiate
+// names its copy "Name(Clone)", and whoever spawns the copy activates it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -348,7 +350,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime => time;
         public static float timeScale { get; set; } = 1f;
-        public static float deltaTime => fixedDeltaTime;
         public static float fixedDeltaTime => .02f;
     }
 

@@ -64,7 +64,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetTexture(string property, Texture value) => values[property] = value;
-        public object Get(string property) => values.TryGetValue(property, out var value) ? value : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
     }

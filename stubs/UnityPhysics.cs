@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public Vector3 point, normal;
         public float distance;
-        public Collider collider;
     }
 
     public abstract class Collider : Component
@@ -57,7 +56,6 @@ namespace UnityEngine
             hit.distance = enter * maxDistance;
             hit.point = ray.origin + ray.direction * hit.distance;
             hit.normal = (transform.rotation * normal).normalized;
-            hit.collider = this;
             return true;
         }
         internal override float Distance(Vector3 point)
@@ -87,7 +85,6 @@ namespace UnityEngine
             hit.distance = t;
             hit.point = ray.origin + ray.direction * t;
             hit.normal = (hit.point - c).normalized;
-            hit.collider = this;
             return true;
         }
         internal override float Distance(Vector3 point) => Math.Max(0, Vector3.Distance(point, transform.TransformPoint(center)) - radius * Scale);
