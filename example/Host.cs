@@ -52,10 +52,10 @@ namespace Example
         {
             OperatorMaster = Master("OperatorMaster", Body("OperatorBody", 110f, .5f, false, typeof(DroneTechController), typeof(GenericSkill), typeof(SkillLocator)), false);
             OperatorMaster.GetComponent<CharacterMaster>().teamIndex = TeamIndex.Player;
-            var skills = OperatorMaster.GetComponent<CharacterMaster>().bodyPrefab;
-            var secondary = skills.GetComponent<GenericSkill>();
+            var operatorBody = OperatorMaster.GetComponent<CharacterMaster>().bodyPrefab;
+            var secondary = operatorBody.GetComponent<GenericSkill>();
             secondary.skillDef = ScriptableObject.CreateInstance<DroneTechDroneSkillDef>();
-            skills.GetComponent<SkillLocator>().secondary = secondary;
+            operatorBody.GetComponent<SkillLocator>().secondary = secondary;
             EnemyMaster = Master("EnemyMaster", Body("EnemyBody", 2000f, 1f, false), false);
             TurretDeadForm = Prefab("Turret1DeadForm");
             Drone2Master = Drone("Drone2", true);
@@ -269,17 +269,17 @@ namespace Example
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return "";
-            float Number(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+            float Value(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
             try
             {
                 switch (words[0])
                 {
-                    case "wait": Wait(Number(1)); return "";
+                    case "wait": Wait(Value(1)); return "";
                     case "key": Key(Enum.Parse<KeyCode>(words[1], true)); return "";
                     case "enemy":
-                        var body = Enemy(Number(1), Number(2), words.Length > 3 && words[3] == "boss");
+                        var body = Enemy(Value(1), Value(2), words.Length > 3 && words[3] == "boss");
                         return "body " + Bodies.IndexOf(body) + " " + Name(body) + " at " + body.footPosition + "\n";
-                    case "hit": Hit((int)Number(1), (int)Number(2), Number(3)); return "";
+                    case "hit": Hit((int)Value(1), (int)Value(2), Value(3)); return "";
                     case "status": return Status();
                     case "quit": Quit(); return "";
                 }
