@@ -142,8 +142,6 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var existing = entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
-            if (existing != null) return existing;
             var entry = new ConfigEntry<T>(this) { Section = section, Key = key, Default = Write(defaultValue), Description = configDescription, SettingType = typeof(T) };
             entry.Load(defaultValue);
             if (stored.TryGetValue((section, key), out var text))
