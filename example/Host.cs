@@ -57,6 +57,7 @@ namespace Example
             secondary.skillDef = ScriptableObject.CreateInstance<DroneTechDroneSkillDef>();
             operatorBody.GetComponent<SkillLocator>().secondary = secondary;
             EnemyMaster = Master("EnemyMaster", Body("EnemyBody", 2000f, 1f, false), false);
+            EnemyMaster.GetComponent<CharacterMaster>().teamIndex = TeamIndex.Monster;
             TurretDeadForm = Prefab("Turret1DeadForm");
             Drone2Master = Drone("Drone2", true);
             Turret1Master = Drone("Turret1", false);
@@ -204,11 +205,11 @@ namespace Example
             eye.AddComponent<PostProcessLayer>().volumeLayer = LayerIndex.postProcess.mask;
             eye.AddComponent<AkAudioListener>();
             eye.AddComponent<CameraRig>().target = body.transform;
-            PlayerLoop.Frame();
-            Number();
+            Wait(Time.fixedDeltaTime);
         }
 
-        CharacterMaster Spawn(GameObject prefab)
+        /// <summary>A master of the stage, made from its prefab.</summary>
+        public CharacterMaster Spawn(GameObject prefab)
         {
             var master = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity);
             master.SetActive(true);
@@ -224,12 +225,9 @@ namespace Example
 
         public CharacterBody Enemy(float x, float z, bool boss)
         {
-            var master = Spawn(Game.EnemyMaster);
-            master.teamIndex = TeamIndex.Monster;
-            var body = master.SpawnBody(new Vector3(x, 0f, z), Quaternion.identity);
+            var body = Spawn(Game.EnemyMaster).SpawnBody(new Vector3(x, 0f, z), Quaternion.identity);
             body.isBoss = boss;
-            PlayerLoop.Frame();
-            Number();
+            Wait(Time.fixedDeltaTime);
             return body;
         }
 

@@ -73,11 +73,9 @@ namespace Tests
         {
             using var host = World.Fresh();
             var remote = new NetworkClient();
-            var master = Object.Instantiate(host.Game.OperatorMaster, Vector3.zero, Quaternion.identity);
-            master.SetActive(true);
             var user = new GameObject("Remote user").AddComponent<NetworkUser>();
             user.connectionToClient = remote.connection;
-            user.master = master.GetComponent<CharacterMaster>();
+            user.master = host.Spawn(host.Game.OperatorMaster);
             var other = user.master.SpawnBody(new Vector3(5f, 0f, 5f), Quaternion.identity);
             host.Hit(0, host.Bodies.IndexOf(host.Enemy(20f, 0f, false)), 1200f);
             host.Hit(host.Bodies.IndexOf(other), host.Bodies.IndexOf(host.Enemy(-20f, 0f, false)), 1200f);
@@ -86,7 +84,7 @@ namespace Tests
             Assert.Equal(1f, host.Charge());
             remote.Send(28220, new DomainMessage { Body = other.netId });
             host.Wait(.1f);
-            Assert.Equal(0f, other.master.GetComponent<FacilityCharge>().Fraction);
+            Assert.Equal(0f, other.Charge());
         }
 
         [Fact]

@@ -24,7 +24,9 @@ namespace Tests
 
         internal static OperatorDomain Domain(this Host host) => host.Operator.GetComponent<OperatorDomain>();
 
-        internal static float Charge(this Host host) => host.Operator.master.GetComponent<FacilityCharge>().Fraction;
+        internal static float Charge(this Host host) => host.Operator.Charge();
+
+        internal static float Charge(this CharacterBody body) => body.master.GetComponent<FacilityCharge>().Fraction;
 
         /// <summary>Fills the Operator's meter on a new enemy and presses T.</summary>
         internal static void Cast(this Host host)
