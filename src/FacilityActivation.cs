@@ -17,7 +17,7 @@ internal static float Crystal(float age,float opening)=>CastTimeline.Expansion(a
 /// <summary>
 /// Reveal starts 0.75 s before the opening ends and finishes 0.25 s after it.
 /// </summary>
-internal static float Reveal(float age,float opening)=>CastTimeline.Expansion(age-opening+.25f,1);
+internal static float Reveal(float age,float opening)=>CastTimeline.Expansion(age-opening+.75f,1);
 }
 /// <summary>Places large machinery on real terrain and reports the support each visual should draw.</summary>
 internal static class MachineryGrounding
@@ -64,7 +64,7 @@ foot=new Vector3(local.x,top,local.z);foundation=top-ground;return true;
 /// Centred half a foundation below the foot, with 1 cm of extra height at each end so it meets the
 /// ground and the machinery without seams.
 /// </summary>
-internal static void Foundation(RealmMesh mesh,Vector3 foot,Quaternion rotation,float width,float depth,float foundation,Color color)=>mesh.Box(foot+Vector3.down*(foundation*.5f-.01f),new Vector3(width,foundation+.02f,depth),rotation,color);
+internal static void Foundation(RealmMesh mesh,Vector3 foot,Quaternion rotation,float width,float depth,float foundation,Color color)=>mesh.Box(foot+Vector3.down*(foundation*.5f),new Vector3(width,foundation+.02f,depth),rotation,color);
 }
 public sealed class DomainMessage:MessageBase
 {
