@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using EntityStates;
 using HarmonyLib;
-using KinematicCharacterController;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

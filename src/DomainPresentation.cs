@@ -1,13 +1,5 @@
-using System;
-using System.Runtime.CompilerServices;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering.PostProcessing;
 
 namespace ComputationalFacility

@@ -1,11 +1,7 @@
-using BepInEx;
 using RoR2;
-using RoR2.ExpansionManagement;
 using System;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering.PostProcessing;
 namespace ComputationalFacility
 {
 internal static class FormationTimeline

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;

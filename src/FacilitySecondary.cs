@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using RoR2;
 using RoR2.Skills;
-using UnityEngine;
 
 namespace ComputationalFacility;
 

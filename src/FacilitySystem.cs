@@ -1,4 +1,3 @@
-using System;
 using BepInEx.Configuration;
 using RoR2;
 using RoR2.ContentManagement;

@@ -1,8 +1,6 @@
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
-using System.Linq;
 namespace ComputationalFacility
 {
 public sealed class FacilityVisual:MonoBehaviour

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
