@@ -1,6 +1,7 @@
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 namespace ComputationalFacility
 {
 public sealed class FacilityVisual:MonoBehaviour
@@ -83,7 +84,7 @@ enclosure=BlackEnclosure.Create(transform,data.Radius);crystals=CrystalBarrier.C
 atmosphere=DomainAtmosphere.Create(transform,data.Radius,true);
 atmosphere.ConfigureMidnight();
 // The inner dome is drawn with front faces culled, so it is seen from inside.
-chamber=new RealmMesh(transform,"Dark navy computational chamber",false,2985);chamber.Material.SetInt("_Cull",1);
+chamber=new RealmMesh(transform,"Dark navy computational chamber",false,2985);chamber.Material.SetInt("_Cull",(int)CullMode.Front);
 // A 48 by 16 latitude-longitude grid, two triangles per cell, giving 1536 triangles.
 for(int y=0;y<16;y++)for(int x=0;x<48;x++)
 {

@@ -18,26 +18,25 @@ namespace ComputationalFacility
         internal RealmMesh(Transform parent, string name, bool additive, int queue)
         {
             GameObject owner = new GameObject(name); owner.transform.SetParent(parent, false); Transform = owner.transform;
-            // Destination blend 1 is additive (One) and 10 is OneMinusSrcAlpha, the standard alpha
-            // blend.
-            Material = DomainVisual.CreateGlowMaterial(); Material.name = name; Material.SetInt("_DstBlend", additive ? 1 : 10); Material.renderQueue = queue;
+            // Destination blend One is additive and OneMinusSrcAlpha is the standard alpha blend.
+            Material = DomainVisual.CreateGlowMaterial(); Material.name = name; Material.SetInt("_DstBlend", (int)(additive ? BlendMode.One : BlendMode.OneMinusSrcAlpha)); Material.renderQueue = queue;
             Mesh = new Mesh { name = name }; Mesh.MarkDynamic();
             owner.AddComponent<MeshFilter>().sharedMesh = Mesh; Renderer = owner.AddComponent<MeshRenderer>(); Renderer.sharedMaterial = Material;
             Renderer.shadowCastingMode = ShadowCastingMode.Off; Renderer.receiveShadows = false;
             Renderer.lightProbeUsage = LightProbeUsage.Off; Renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
         }
         internal void Clear() { Vertices.Clear(); Colors.Clear(); uv.Clear(); indices.Clear(); }
-        internal int Point(Vector3 p, Color c) { int i = Vertices.Count; V(p, c, Vector2.one * .5f); return i; }
+        internal int Point(Vector3 p, Color c) { int i = Vertices.Count; AddVertex(p, c, Vector2.one * .5f); return i; }
         internal void Face(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
         internal void RefreshColors() { Mesh.SetColors(Colors); }
-        private void V(Vector3 p, Color c, Vector2 tex) { Vertices.Add(p); Colors.Add(c); uv.Add(tex); }
+        private void AddVertex(Vector3 p, Color c, Vector2 tex) { Vertices.Add(p); Colors.Add(c); uv.Add(tex); }
         /// <summary>
         /// Duplicates vertices per triangle, so colors never blend across shared edges.
         /// </summary>
         internal void Triangle(Vector3 a, Vector3 b, Vector3 c, Color color)
-        { int index = Vertices.Count; V(a, color, Vector2.one * .5f); V(b, color, Vector2.one * .5f); V(c, color, Vector2.one * .5f); indices.Add(index); indices.Add(index + 1); indices.Add(index + 2); }
+        { int index = Vertices.Count; AddVertex(a, color, Vector2.one * .5f); AddVertex(b, color, Vector2.one * .5f); AddVertex(c, color, Vector2.one * .5f); indices.Add(index); indices.Add(index + 1); indices.Add(index + 2); }
         internal void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color color)
-        { int i = Vertices.Count; V(a, color, new Vector2(0f, 0f)); V(b, color, new Vector2(1f, 0f)); V(c, color, new Vector2(1f, 1f)); V(d, color, new Vector2(0f, 1f));
+        { int i = Vertices.Count; AddVertex(a, color, new Vector2(0f, 0f)); AddVertex(b, color, new Vector2(1f, 0f)); AddVertex(c, color, new Vector2(1f, 1f)); AddVertex(d, color, new Vector2(0f, 1f));
             indices.Add(i); indices.Add(i + 1); indices.Add(i + 2); indices.Add(i); indices.Add(i + 2); indices.Add(i + 3); }
         internal void Line(Vector3 a, Vector3 b, float width, Color color, Vector3 facing)
         { Vector3 side = Vector3.Cross(b - a, facing).normalized * width * .5f;
@@ -45,7 +44,7 @@ namespace ComputationalFacility
             // vector keeps the line visible.
             if (side.sqrMagnitude < .000001f) side = Vector3.right * width * .5f; Quad(a - side, a + side, b + side, b - side, color); }
         internal void GradientQuad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color ca, Color cb, Color cc, Color cd)
-        { int i = Vertices.Count; V(a, ca, new Vector2(0, 0)); V(b, cb, new Vector2(1, 0)); V(c, cc, new Vector2(1, 1)); V(d, cd, new Vector2(0, 1));
+        { int i = Vertices.Count; AddVertex(a, ca, new Vector2(0, 0)); AddVertex(b, cb, new Vector2(1, 0)); AddVertex(c, cc, new Vector2(1, 1)); AddVertex(d, cd, new Vector2(0, 1));
             Face(i, i + 1, i + 2); Face(i, i + 2, i + 3); }
         internal void Trail(Vector3 tip, Vector3 tail, float width, Color color, Vector3 facing)
         { Vector3 s = Vector3.Cross(tail - tip, facing).normalized * width * .5f; if (s.sqrMagnitude < .000001f) s = Vector3.right * width * .5f;
