@@ -27,11 +27,11 @@ Vector3 back=new Vector3(-preferred.x,0,-preferred.z).normalized;
 if(back.sqrMagnitude<.5f)back=new Vector3(1,0,0);
 Vector3 side=new Vector3(-back.z,0,back.x);
 // Each neighbour step is 80% of the larger footprint side.
-float headroom=Mathf.Max(width,depth)*.8f;
+float step=Mathf.Max(width,depth)*.8f;
 // Preferred, nearby neighbor, far neighbor, lateral neighbor, wide lateral, and both diagonals.
 for(int attempt=0;attempt<9;attempt++)
 {
-Vector3 offset=attempt==0?Vector3.zero:attempt==1?back*headroom:attempt==2?back*headroom*2:attempt==3?side*headroom:attempt==4?side*-headroom:attempt==5?side*headroom*2:attempt==6?side*-headroom*2:attempt==7?(back+side)*headroom:(back-side)*headroom;
+Vector3 offset=attempt==0?Vector3.zero:attempt==1?back*step:attempt==2?back*step*2:attempt==3?side*step:attempt==4?side*-step:attempt==5?side*step*2:attempt==6?side*-step*2:attempt==7?(back+side)*step:(back-side)*step;
 Vector3 local=new Vector3(preferred.x+offset.x,0,preferred.z+offset.z);
 float low=float.MaxValue,high=float.MinValue,radial=0;bool clear=true;
 // Samples a 3x3 grid over the footprint; each sample must stay inside 96% of the radius and hit
@@ -49,8 +49,8 @@ float surface=hit.point.y-center.y;low=Mathf.Min(low,surface);high=Mathf.Max(hig
 if(!clear||high-low>Mathf.Min(3.5f,Mathf.Min(width,depth)*.8f))continue;
 // The top sits 3 cm above the highest sample, and the foundation reaches 18 cm below the lowest so
 // it covers the gaps.
-float top=high+.03f,ground=low-.18f,machineryBottom=top+height;
-float furthest=Mathf.Max(Mathf.Abs(ground),Mathf.Abs(machineryBottom));
+float top=high+.03f,ground=low-.18f,machineryTop=top+height;
+float furthest=Mathf.Max(Mathf.Abs(ground),Mathf.Abs(machineryTop));
 // The farthest corner plus the larger vertical reach must stay inside 98% of the sphere.
 if(radial+furthest*furthest>radius*radius*.98f*.98f)continue;
 foot=new Vector3(local.x,top,local.z);foundation=top-ground;return true;
