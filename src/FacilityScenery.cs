@@ -105,9 +105,9 @@ internal static class FacilityScenery
             }
 
             // A layer passes if it is in the world mask or is layer 0, which bit 1 stands for.
-            var layerClear = ((1 << renderer.gameObject.layer) &
+            var worldLayer = ((1 << renderer.gameObject.layer) &
                 ((int)LayerIndex.world.mask | 1)) != 0;
-            var surfacePayload = false;
+            var sceneryShader = false;
             foreach (var material in renderer.sharedMaterials)
             {
                 if (!material || !material.shader)
@@ -115,15 +115,15 @@ internal static class FacilityScenery
                     continue;
                 }
                 var shader = material.shader.name.ToLowerInvariant();
-                surfacePayload |= shader.Contains("terrain") ||
+                sceneryShader |= shader.Contains("terrain") ||
                     shader.Contains("environment/") || shader.Contains("speedtree") ||
                     shader.StartsWith("nature/") ||
                     shader.StartsWith("hopoo games/deferred/");
             }
             // A renderer is kept if it passes any one of three tests: a world layer, a
             // scenery-style shader, or atmosphere.
-            var floor = layerClear || surfacePayload || atmosphere;
-            if (!floor)
+            var kept = worldLayer || sceneryShader || atmosphere;
+            if (!kept)
             {
                 continue;
             }
