@@ -245,35 +245,34 @@ namespace ComputationalFacility
             if (!selected) return;
             // Bosses drift to half the height at half the speed.
             float scale = body.isBoss ? .5f : 1f;
-            var active = selected;
             var support = body.footPosition + Vector3.up * .25f;
-            var height = active.Height * scale;
+            var height = selected.Height * scale;
             // Height above floor is measured from a point 0.25 above the feet, so the 0.25 is
             // taken off again; with no floor hit inside Height*scale + 20, the full target height
             // is used, which the drift rule treats as already at height.
             if (Physics.Raycast(support, Vector3.down, out var floor,
-                active.Height * scale + 20f, LayerIndex.world.mask,
+                selected.Height * scale + 20f, LayerIndex.world.mask,
                 QueryTriggerInteraction.Ignore))
                 height = Mathf.Max(0f, floor.distance - .25f);
-            float target2 = FacilityRules.Drift(height,
-                active.Height * scale, active.Speed * scale);
+            float targetSpeed = FacilityRules.Drift(height,
+                selected.Height * scale, selected.Speed * scale);
             // Above the ceiling the body is pulled down at a fixed 0.75 regardless of the drift
             // rule.
-            if (body.corePosition.y > active.Ceiling) target2 = -.75f;
+            if (body.corePosition.y > selected.Ceiling) targetSpeed = -.75f;
             // Upward drift stops when there is world geometry within radius + 1 overhead, so the
             // body does not press into a roof.
-            if (target2 > 0f && Physics.Raycast(body.corePosition,
+            if (targetSpeed > 0f && Physics.Raycast(body.corePosition,
                 Vector3.up, body.radius + 1f, LayerIndex.world.mask,
                 QueryTriggerInteraction.Ignore))
-                target2 = 0f;
+                targetSpeed = 0f;
             // A grounded motor would clamp upward velocity, so it is briefly ungrounded whenever
             // drift is upward.
-            if (__instance.isGrounded && target2 > 0f)
+            if (__instance.isGrounded && targetSpeed > 0f)
                 __instance.Motor.ForceUnground(.1f);
             var drifting = __instance.velocity;
             // Vertical velocity changes by at most 80 units per second toward the target, e.g.
             // about 1.6 per 0.02 s step.
-            drifting.y = Mathf.MoveTowards(drifting.y, target2,
+            drifting.y = Mathf.MoveTowards(drifting.y, targetSpeed,
                 80f * deltaTime);
             __instance.velocity = drifting;
         }
@@ -366,7 +365,7 @@ namespace ComputationalFacility
             if (SystemInfo.graphicsDeviceType !=
                 GraphicsDeviceType.Direct3D11)
                 return;
-            AssetBundle shader = null;
+            AssetBundle projectionBundle = null;
             try
             {
                 using (var stream = typeof(Plugin).Assembly
@@ -384,12 +383,12 @@ namespace ComputationalFacility
                         bytes, read, bytes.Length - read)) > 0) read += current;
                     if (read != bytes.Length)
                         throw new EndOfStreamException();
-                    shader = AssetBundle.LoadFromMemory(bytes);
+                    projectionBundle = AssetBundle.LoadFromMemory(bytes);
                 }
-                if (!shader)
+                if (!projectionBundle)
                     throw new InvalidOperationException(
                         "Computational Facility shader bundle did not load");
-                projection = shader.LoadAsset<Shader>(
+                projection = projectionBundle.LoadAsset<Shader>(
                     "assets/survivordomains/facilityprojection.shader");
                 if (!projection || !projection.isSupported)
                     throw new InvalidOperationException(
@@ -460,7 +459,7 @@ namespace ComputationalFacility
             }
             finally
             {
-                if (shader) shader.Unload(false);
+                if (projectionBundle) projectionBundle.Unload(false);
             }
         }
         [HarmonyPatch(typeof(PostProcessLayer), "OnPreCull")]
