@@ -76,7 +76,7 @@ namespace ComputationalFacility
    // shards then take three vertices each after that.
    edgeVertices=new Vector3[faces*12+Shards*3];edgeColors=new Color[edgeVertices.Length];
    var order=new int[rest.Length];
-   var edgeOrder=new int[faces*Rows+Shards*3];
+   var edgeOrder=new int[faces*18+Shards*3];
    for(int i=0;i<rest.Length;i++)order[i]=i;
    for(int f=0;f<faces;f++){
     normals[f]=((rest[f*3]+rest[f*3+1]+rest[f*3+2])/3f).normalized;
@@ -87,13 +87,12 @@ namespace ComputationalFacility
     wave[f]=Mathf.Clamp01((1-normals[f].y)*.43f+seed[f]*.12f);
     for(int e=0;e<3;e++){
      int a=f*12+e*4;
-     // The stride f*Rows works only because Rows is 18, which equals 3 edges times 6 indices per
-     // edge.
-     int t=f*Rows+e*6;
+     // Each facet takes 18 indices: 3 edges of 6.
+     int t=f*18+e*6;
      edgeOrder[t]=a;edgeOrder[t+1]=a+2;edgeOrder[t+2]=a+1;edgeOrder[t+3]=a+1;edgeOrder[t+4]=a+2;edgeOrder[t+5]=a+3;
     }
    }
-   for(int i=0;i<Shards*3;i++)edgeOrder[faces*Rows+i]=faces*12+i;
+   for(int i=0;i<Shards*3;i++)edgeOrder[faces*18+i]=faces*12+i;
    facets=MakeMesh("Black exterior facets",exterior,out outsideRenderer);
    insideMesh=MakeMesh("Translucent interior facets",interior,out insideRenderer);
    cracks=MakeMesh("Crimson fracture network",edgeMaterial,out edgeRenderer);
