@@ -347,7 +347,6 @@ namespace ComputationalFacility
         readonly Vector3[] racks = new Vector3[8];
         readonly Quaternion[] rotations = new Quaternion[8];
         readonly bool[] grounded = new bool[8];
-        static readonly Quaternion identity = Quaternion.Euler(0f, 0f, 0f);
         internal FacilityArchitecture(Transform parent, float radius)
         {
             this.radius = radius;
