@@ -139,8 +139,7 @@ internal static class FacilitySecondaryRefill
                 replacements++;
                 // The original instruction is copied so its labels and exception blocks stay on
                 // the replacement.
-                var filtered = new CodeInstruction(instruction) { opcode = System.Reflection.Emit.OpCodes.Ldarg_1, operand = null };
-                yield return filtered;
+                yield return new CodeInstruction(instruction) { opcode = System.Reflection.Emit.OpCodes.Ldarg_1, operand = null };
                 yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
                     AccessTools.Method(typeof(FacilitySecondary), nameof(FacilitySecondary.Count)));
             }
