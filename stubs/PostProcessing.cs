@@ -1,7 +1,6 @@
 // Stand-in for the post-processing stack (UnityEngine.Rendering.PostProcessing) and the game's ramp
 // fog effect: volumes, profiles, settings, the camera's layer and its render context. The layer
 // records its passes into a command buffer on its camera instead of drawing them.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;

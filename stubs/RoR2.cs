@@ -9,7 +9,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using EntityStates;
 using KinematicCharacterController;
-using RoR2.ContentManagement;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.Networking;
